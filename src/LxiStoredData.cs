@@ -126,6 +126,11 @@ namespace Keysight.Ccl.Api.Lxi
                 Collection<IviSoftwareModuleDescription> collection = new Collection<IviSoftwareModuleDescription>();
                 try
                 {
+                    if (!retrieved)
+                    {
+                        RetrieveLxiStoredData();
+                    }
+
                     XElement iviSoftwareModuleDescriptions = xdoc.Element(XmlTagLxiData).Element(XmlTagSoftwareModuleDescriptions);
                     if (iviSoftwareModuleDescriptions != null)
                     {
@@ -1359,6 +1364,11 @@ namespace Keysight.Ccl.Api.Lxi
             bool retValue = true;
             try
             {
+                if (!retrieved)
+                {
+                    RetrieveLxiStoredData();
+                }
+
                 // State change purely erases all the values, then replaces them
                 // with any defined state changes
                 foreach (XElement element in xdoc.Element(XmlTagLxiData).Elements(XmlTagSoftwareModuleDescriptions))
@@ -1366,9 +1376,10 @@ namespace Keysight.Ccl.Api.Lxi
                     element.Remove();
                 }
 
-                // Bail out of empty list
+                // Bail out of empty list, storing the emptied list
                 if (iviSMDs == null || iviSMDs.Count == 0)
                 {
+                    AutoStoreLxiStoredData();
                     return retValue;
                 }
 
@@ -1410,6 +1421,11 @@ namespace Keysight.Ccl.Api.Lxi
             bool retValue = true;
             try
             {
+                if (!retrieved)
+                {
+                    RetrieveLxiStoredData();
+                }
+
                 // State change purely erases all the values, then replaces them
                 // with any defined state changes
                 foreach (XElement element in xdoc.Element(XmlTagLxiData).Elements(XmlTagConnectedDevices))
@@ -1417,9 +1433,10 @@ namespace Keysight.Ccl.Api.Lxi
                     element.Remove();
                 }
 
-                // Bail out of empty list
+                // Bail out of empty list, storing the emptied list
                 if (connectedDevices == null || connectedDevices.Count == 0)
                 {
+                    AutoStoreLxiStoredData();
                     return retValue;
                 }
 
@@ -1814,7 +1831,7 @@ namespace Keysight.Ccl.Api.Lxi
                         new XElement(XmlTagSoftwareModuleDescriptionName, "Name No Comment"))));
 
                     ////Hard Initial Save
-                    ChangePermissions = true;
+                    ChangePermissions = Environment.OSVersion.Platform == PlatformID.Win32NT;
                     SafeXmlSave();
                     EventLogHelper.WriteEntry(string.Format(CultureInfo.InvariantCulture, "Initialization error no LxiData.xml file was found, default file generated."), EventLogEntryType.Error, EventId.UnknownException);
                 }

@@ -45,8 +45,8 @@ namespace Keysight.Ccl.Api.Lxi
 
         public override int ScpiTelnetPortNumber
         {
-            get { return dataMgr.ScpiSocketPort; }
-            set { dataMgr.ScpiSocketPort = value; }
+            get { return dataMgr.ScpiTelnetPort; }
+            set { dataMgr.ScpiTelnetPort = value; }
         }
 
         public override int HISlipPortNumber

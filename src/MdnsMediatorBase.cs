@@ -65,10 +65,9 @@ namespace Keysight.Ccl.Api.Lxi
 
         public void SetFactoryDefaultNames()
         {
-            // Unlike InitializeNamesAndStatus, this takes the instrument type from
-            // LxiRequiredSupport rather than the data manager.
+            // Builds the default service name from the data manager, as InitializeNamesAndStatus does.
             this.DesiredServiceName = BuildLxiDefaultServiceName(
-                                        LxiRequiredSupport.InstrumentType,
+                                        LxiDataManager.Instance.InstrumentType,
                                         LxiDataManager.Instance.ModelName, LxiDataManager.Instance.SerialNumber);
             this.SetDesiredHostNameToDefault();
             // Virtual dispatch: on the base class this throws, so derived types must override it
@@ -100,7 +99,7 @@ namespace Keysight.Ccl.Api.Lxi
 
                 // Model name is limited to 7 characters and serial to 5 when forming the standard
                 // host name.
-                return NetworkConfiguration.ConstructStandardHostName(
+                return LxiStoredData.ConstructDefaultHostName(
                     LxiDataManager.Instance.ModelName, 7, serial, 5);
             }
             catch (InvalidOperationException)

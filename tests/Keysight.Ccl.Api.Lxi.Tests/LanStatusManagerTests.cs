@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using Keysight.Ccl.Api.SystemManagement;
+using Xunit;
+
+namespace Keysight.Ccl.Api.Lxi.Tests
+{
+    [Collection(InstrumentProcess.Name)]
+    public class LanStatusManagerTests
+    {
+        private readonly LxiDataManager _mgr = LxiDataManager.Instance;
+
+        [Fact]
+        public void LanStatusJudgesTheAdapterAndIdentify()
+        {
+            NetworkConfiguration adapter = new NetworkConfiguration();
+            Assert.True(adapter.Retrieve());
+            _mgr.ObtainedDhcpV6Address = false;
+
+            Assert.Equal(LanStatus.NoFault, LanStatusManager.CurrentLanStatus);
+            if (adapter.Ipv6GlobalAddress.Length > 0)
+            {
+                // The first global IPv6 address seen becomes the remembered one.
+                Assert.True(_mgr.ObtainedDhcpV6Address);
+                Assert.Equal(LanStatus.NoFault, LanStatusManager.CurrentLanStatus);
+            }
+
+            LanStatusManager.BroadcastStartIdentify();
+            Assert.Equal(LanStatus.Identify, LanStatusManager.CurrentLanStatus);
+            LanStatusManager.BroadcastStopIdentify();
+            Assert.Equal(LanStatus.NoFault, LanStatusManager.CurrentLanStatus);
+        }
+
+        [Fact]
+        public void CallbacksFollowAddressAndIdentifyChangesUntilRemoved()
+        {
+            int calls = 0;
+            LanStatusDetect callback = () => calls++;
+            LanStatusManager.AddLanStatusNotifications(callback);
+            try
+            {
+                // As IPAdressWatcher's native callback does.
+                LanStatusManager.FireLANAddressChangeDetectEvent();
+                Assert.Equal(1, calls);
+
+                LanStatusManager.BroadcastStartIdentify();
+                Assert.True(TestSupport.WaitUntil(() => calls > 1));
+            }
+            finally
+            {
+                LanStatusManager.BroadcastStopIdentify();
+                LanStatusManager.RemoveLanStatusNotifications(callback);
+            }
+
+            int callsBefore = calls;
+            LanStatusManager.FireLANAddressChangeDetectEvent();
+            Assert.Equal(callsBefore, calls);
+        }
+
+        [Fact]
+        public void LanResetStartNotifiesCallbacksAndDataListeners()
+        {
+            int calls = 0;
+            ConcurrentQueue<LxiDataId> seen = new ConcurrentQueue<LxiDataId>();
+            LanStatusDetect callback = () => calls++;
+            EventHandler<DataChangedEventArgs> handler = (sender, e) => seen.Enqueue(e.DataId);
+            LanStatusManager.AddLanStatusNotifications(callback);
+            _mgr.DataChanged += handler;
+            try
+            {
+                LanStatusManager.LanResetInProgress = true;
+                Assert.True(LanStatusManager.LanResetInProgress);
+                Assert.True(TestSupport.WaitUntil(() => calls > 0 && seen.Contains(LxiDataId.LciInProgress)));
+            }
+            finally
+            {
+                LanStatusManager.LanResetInProgress = false;
+                _mgr.DataChanged -= handler;
+                LanStatusManager.RemoveLanStatusNotifications(callback);
+            }
+        }
+
+        [Fact]
+        public void DhcpTimerHoldsOffForTheInterval()
+        {
+            LanStatusManager.DhcpAddressTimer.Stop();
+            Assert.True(LanStatusManager.DhcpAddressTimer.IsDhcpTimeOk(120));
+            LanStatusManager.DhcpAddressTimer.Start();
+            Assert.False(LanStatusManager.DhcpAddressTimer.IsDhcpTimeOk(120));
+            LanStatusManager.DhcpAddressTimer.Stop();
+        }
+    }
+}

@@ -534,8 +534,8 @@ void mDnsSetScpiTelnetPort(int port) { set_flag(&scpi_telnet_port, port); }
 static void report(const char *what)
 {
     mDnsLockPersistence();
-    fprintf(stderr, "mDNS responder: %s host '%s.local' service '%s' (%s %s) announcing%s%s%s%s%s%s\n",
-            what, resolved_host, resolved_service, vendor, model,
+    fprintf(stderr, "mDNS responder: %s host '%s.local' service '%s' announcing%s%s%s%s%s%s\n",
+            what, resolved_host, resolved_service,
             announce_http ? " http" : "", announce_lxi ? " lxi" : "",
             announce_scpi_raw ? " scpi-raw" : "", announce_vxi11 ? " vxi-11" : "",
             announce_scpi_telnet ? " scpi-telnet" : "", announce_hislip ? " hislip" : "");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Linq;
 using Keysight.Ccl.Api.SystemManagement;
 using Xunit;
@@ -79,6 +80,14 @@ namespace Keysight.Ccl.Api.Lxi.Tests
                 _mgr.DataChanged -= handler;
                 LanStatusManager.RemoveLanStatusNotifications(callback);
             }
+        }
+
+        [Fact]
+        public void PalVersionCheckRejectsMissingOrOlderDll()
+        {
+            PalUtilities.VerifyPalVersion("PalIO.dll", 1, 3);
+            Assert.Throws<Win32Exception>(() => PalUtilities.VerifyPalVersion("PalIO.dll", 1, 4));
+            Assert.Throws<Win32Exception>(() => PalUtilities.VerifyPalVersion("Missing.dll", 1, 0));
         }
 
         [Fact]

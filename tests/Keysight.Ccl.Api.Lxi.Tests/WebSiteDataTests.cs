@@ -48,6 +48,13 @@ namespace Keysight.Ccl.Api.Lxi.Tests
             return () => { counter[0]++; return 0; };
         }
 
+        private void AssertValidAgainstSchema(string xml)
+        {
+            XmlSchemaSet schemas = new XmlSchemaSet();
+            schemas.Add(null, XmlReader.Create(new StringReader(_site.IdentificationSchema)));
+            XDocument.Parse(xml).Validate(schemas, (sender, e) => Assert.Fail(e.Message));
+        }
+
         [Fact]
         public void IdentificationXmlDescribesTheInstrumentAndValidates()
         {
@@ -70,9 +77,7 @@ namespace Keysight.Ccl.Api.Lxi.Tests
                 Assert.Contains("<InstrumentAddressString>TCPIP::" + DeviceName(_mgr.HostNameMdnsResolved) + "::hislip0,4881::INSTR</InstrumentAddressString>", xml);
                 Assert.Contains("<IVISoftwareModuleName Comment=\"IVI-COM\">AcmeScope</IVISoftwareModuleName>", xml);
 
-                XmlSchemaSet schemas = new XmlSchemaSet();
-                schemas.Add(null, XmlReader.Create(new StringReader(_site.IdentificationSchema)));
-                XDocument.Parse(xml).Validate(schemas, (sender, e) => Assert.Fail(e.Message));
+                AssertValidAgainstSchema(xml);
 
                 // A data change clears the 10 s cache.
                 _mgr.Description = "Rebuilt " + Guid.NewGuid();
@@ -102,6 +107,9 @@ namespace Keysight.Ccl.Api.Lxi.Tests
                 string schema = _site.IdentificationSchema;
                 Assert.Contains("LXIClass", schema);
                 Assert.DoesNotContain("LXIExtendedFunctions", schema);
+                string xml = null;
+                Assert.True(TestSupport.WaitUntil(() => (xml = _site.IdentificationAsXml).Contains("<LXIClass>"), 3000));
+                AssertValidAgainstSchema(xml);
 
                 Registry.LocalMachine.DeleteSubKeyTree(TestSupport.LxiServerKey, false);
                 Assert.StartsWith("<Error>", _site.IdentificationSchema);

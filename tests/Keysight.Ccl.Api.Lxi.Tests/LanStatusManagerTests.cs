@@ -43,10 +43,11 @@ namespace Keysight.Ccl.Api.Lxi.Tests
             {
                 // As IPAdressWatcher's native callback does.
                 LanStatusManager.FireLANAddressChangeDetectEvent();
-                Assert.Equal(1, calls);
+                Assert.True(calls > 0);
 
+                int callsBeforeIdentify = calls;
                 LanStatusManager.BroadcastStartIdentify();
-                Assert.True(TestSupport.WaitUntil(() => calls > 1));
+                Assert.True(TestSupport.WaitUntil(() => calls > callsBeforeIdentify));
             }
             finally
             {

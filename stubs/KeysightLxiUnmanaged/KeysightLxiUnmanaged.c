@@ -180,9 +180,9 @@ int LxiDynamicDataUnregisterChangeListener(void)
     return result;
 }
 
-/* Stores the change and tells every listener while still holding the lock, so the latest change
-   holds still while a listener reads it. Called with the lock held. */
-static int notify_change(int dataId)
+/* Stores the change's id and tells every listener. Called with the lock held, so the latest change
+   holds still while a listener reads it. */
+static void notify_change(int dataId)
 {
     int i;
     changed_id = dataId;
@@ -190,8 +190,6 @@ static int notify_change(int dataId)
     {
         listeners[i]();
     }
-    unlock_data();
-    return SUCCESS;
 }
 
 int LxiDynamicDataSetChangedDataInt32Value(int dataId, int value)
@@ -202,7 +200,9 @@ int LxiDynamicDataSetChangedDataInt32Value(int dataId, int value)
     changed_raw[0] = (int16_t)(value & 0xFFFF);
     changed_raw[1] = (int16_t)((value >> 16) & 0xFFFF);
     changed_count = 2;
-    return notify_change(dataId);
+    notify_change(dataId);
+    unlock_data();
+    return SUCCESS;
 }
 
 int LxiDynamicDataSetChangedDataRawValue(int dataId, const int16_t *value, int count)
@@ -219,7 +219,9 @@ int LxiDynamicDataSetChangedDataRawValue(int dataId, const int16_t *value, int c
     {
         memcpy(changed_raw, value, (size_t)count * sizeof(int16_t));
     }
-    return notify_change(dataId);
+    notify_change(dataId);
+    unlock_data();
+    return SUCCESS;
 }
 
 int LxiDynamicDataSetChangedDataStringValue(int dataId, const uint16_t *value, int length)

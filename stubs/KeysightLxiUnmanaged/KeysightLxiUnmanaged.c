@@ -3,7 +3,9 @@
  * libKeysightLxiUnmanaged.so. It serves the one process that loads it: the shared dynamic LAN
  * data, the change channel, the LXI server operations and the host address watch work for real
  * inside that process; the HiSLIP server and the mDNS responder are devices that are not here,
- * so they only keep what they are given and report on standard error what they would do.
+ * so they only keep what they are given and report on standard error what they would do; the
+ * responder settles on the preferred names where no resolved ones are given. Address changes are
+ * reported from a short-lived thread each, so the runtime never waits for the watch at exit.
  */
 #include <ifaddrs.h>
 #include <netinet/in.h>
@@ -395,6 +397,13 @@ static size_t address_snapshot(char *buffer, size_t size)
     return used;
 }
 
+static void *call_watch_callback(void *unused)
+{
+    (void)unused;
+    watch_callback();
+    return NULL;
+}
+
 static void *watch_addresses(void *unused)
 {
     static char before[8192], now[8192];
@@ -403,13 +412,17 @@ static void *watch_addresses(void *unused)
     while (watch_running)
     {
         size_t nowSize;
+        pthread_t caller;
         sleep(1);
         nowSize = address_snapshot(now, sizeof(now));
         if (watch_running && (nowSize != beforeSize || memcmp(before, now, nowSize) != 0))
         {
             memcpy(before, now, nowSize);
             beforeSize = nowSize;
-            watch_callback();
+            if (pthread_create(&caller, NULL, call_watch_callback, NULL) == 0)
+            {
+                pthread_join(caller, NULL);
+            }
         }
     }
     return NULL;
@@ -536,6 +549,14 @@ void mDnsSetScpiTelnetPort(int port) { set_flag(&scpi_telnet_port, port); }
 static void report(const char *what)
 {
     mDnsLockPersistence();
+    if (resolved_host[0] == '\0')
+    {
+        snprintf(resolved_host, MAX_NAME, "%s", preferred_host);
+    }
+    if (resolved_service[0] == '\0')
+    {
+        snprintf(resolved_service, MAX_NAME, "%s", preferred_service);
+    }
     fprintf(stderr, "mDNS responder: %s host '%s.local' service '%s' announcing%s%s%s%s%s%s\n",
             what, resolved_host, resolved_service,
             announce_http ? " http" : "", announce_lxi ? " lxi" : "",

@@ -546,7 +546,8 @@ void mDnsSetAdapterIndex(int index) { set_flag(&adapter_index, index); }
 void mDnsSetHiSlipPort(int port) { set_flag(&hislip_port, port); }
 void mDnsSetScpiTelnetPort(int port) { set_flag(&scpi_telnet_port, port); }
 
-static void report(const char *what)
+/* A responder that was given no resolved names announces, and reports as resolved, the preferred ones. */
+static void settle_resolved_names(void)
 {
     mDnsLockPersistence();
     if (resolved_host[0] == '\0')
@@ -557,6 +558,12 @@ static void report(const char *what)
     {
         snprintf(resolved_service, MAX_NAME, "%s", preferred_service);
     }
+    mDnsUnlockPersistence();
+}
+
+static void report(const char *what)
+{
+    mDnsLockPersistence();
     fprintf(stderr, "mDNS responder: %s host '%s.local' service '%s' announcing%s%s%s%s%s%s\n",
             what, resolved_host, resolved_service,
             announce_http ? " http" : "", announce_lxi ? " lxi" : "",
@@ -575,6 +582,7 @@ int mDnsStartup(int adapterIndex, int timeout, int announce)
         return MDNS_ALREADY_REGISTERED;
     }
     set_flag(&mdns_running, 1);
+    settle_resolved_names();
     report("started,");
     return MDNS_OK;
 }
@@ -597,6 +605,7 @@ int mDnsReconfigure(void)
     {
         return MDNS_INVALID;
     }
+    settle_resolved_names();
     report("reconfigured,");
     return MDNS_OK;
 }

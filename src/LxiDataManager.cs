@@ -490,7 +490,7 @@ namespace Keysight.Ccl.Api.Lxi
             {
                 // The comparison uses the current culture and ignores case, so changing only the
                 // letter case of the message is not written or announced.
-                if (!_quickStatusMessage.Equals(value, StringComparison.CurrentCultureIgnoreCase))
+                if (!string.Equals(_quickStatusMessage, value, StringComparison.CurrentCultureIgnoreCase))
                 {
                     _quickStatusMessage = value;
                     SetChangedStringValue(LxiDataId.QuickStatusMessage, value);
@@ -1092,8 +1092,8 @@ namespace Keysight.Ccl.Api.Lxi
                 {
                     LxiStoredData.DriverUrl = value;
                     // The URI is sent as its string form, and the receiving handler rebuilds it as
-                    // an absolute Uri.
-                    SetChangedStringValue(LxiDataId.DriverUrl, value.ToString());
+                    // an absolute Uri. No URI is sent as not available, so receivers reload the store.
+                    SetChangedStringValue(LxiDataId.DriverUrl, value == null ? null : value.ToString());
                 }
             }
         }
@@ -1763,6 +1763,9 @@ namespace Keysight.Ccl.Api.Lxi
                 // ensure that no more than two dns servers are present
                 LanConfigDnsServer1 = EmptyForNull(configData.DnsServer1);
                 LanConfigDnsServer2 = EmptyForNull(configData.DnsServer2);
+                // Written before the names, so the mDNS service's reaction to a name change sees
+                // the new setting and does not turn a disabled mDNS back on.
+                MdnsEnabled = configData.MdnsEnabled;
 
                 // Normalize applies Unicode form C. A host name typed in decomposed form therefore
                 // compares equal to the stored composed form, and is not rewritten when nothing
@@ -1771,7 +1774,6 @@ namespace Keysight.Ccl.Api.Lxi
                 Description = EmptyForNull(configData.Description).Normalize();
                 // These go through the stored-data setters, which write only on change. The LAN
                 // config setters above always write.
-                MdnsEnabled = configData.MdnsEnabled;
                 HislipPort = configData.HislipPort;
 
                 // Runs only after every field has been written, so the native update sees the
@@ -1797,9 +1799,11 @@ namespace Keysight.Ccl.Api.Lxi
 
         /// <summary>
         /// When true, every SetChanged method returns Success without touching native. It is set
-        /// while applying a change that came from native, so that change is not echoed back.
+        /// while applying a change that came from native, so that change is not echoed back. It is
+        /// kept per thread, so writes that other threads make meanwhile still reach native.
         /// </summary>
-        private bool _suppressSetChangedValue;
+        [ThreadStatic]
+        private static bool _suppressSetChangedValue;
 
         /// <summary>
         /// Callback that the native server invokes. It returns Failed for unknown ids and for
@@ -1985,9 +1989,8 @@ namespace Keysight.Ccl.Api.Lxi
                             LxiStoredData.Description = GetChangedStringValue();
                             break;
                         case LxiDataId.DriverUrl:
-                            // An empty or relative string makes the Uri constructor throw. If the
-                            // exception derives from ArgumentException, it is logged and the store
-                            // refreshed. Otherwise it leaves the handler.
+                            // An empty or relative string makes the Uri constructor throw a
+                            // UriFormatException, which is logged and the store refreshed.
                             LxiStoredData.DriverUrl = new Uri(GetChangedStringValue(), UriKind.Absolute);
                             break;
                         case LxiDataId.Extension:
@@ -2119,7 +2122,7 @@ namespace Keysight.Ccl.Api.Lxi
                             }
                     }
                 }
-                catch (ArgumentException err)
+                catch (Exception err) when (err is ArgumentException || err is UriFormatException)
                 {
                     EventLogHelper.WriteEntry(
                         String.Format("Error getting changed value for {0}: {1}", changedItemID, err.Message),

@@ -23,7 +23,9 @@ namespace Keysight.Ccl.Api.Lxi
         private static bool ChangePermissions = false;
         private static Mutex lxiMutex;
         private static XDocument xdoc;
-        private static bool autoSave = true;
+        // Per thread: a change callback that turns autosave off leaves the saves of other threads alone.
+        [ThreadStatic]
+        private static bool autoSaveOff;
 
         // XML tags
         private const string XmlTagLxiData = "LxiData";
@@ -471,7 +473,8 @@ namespace Keysight.Ccl.Api.Lxi
                     RetrieveLxiStoredData();
                 }
 
-                string uriString = value.ToString();
+                // No URL stores an empty one, which reads back as the default.
+                string uriString = value == null ? string.Empty : value.ToString();
                 if (LxiStoredData.GetXMLValue(xdoc.Element(LxiStoredData.XmlTagLxiData), LxiStoredData.XmlTagDriverUrl, LxiStoredData.DefDriverUrl) != uriString)
                 {
                     LxiStoredData.SetXMLValue(XmlTagDriverUrl, uriString, true);
@@ -1323,12 +1326,12 @@ namespace Keysight.Ccl.Api.Lxi
         {
             get
             {
-                return autoSave;
+                return !autoSaveOff;
             }
 
             set
             {
-                autoSave = value;
+                autoSaveOff = !value;
             }
         }
 
@@ -1355,6 +1358,13 @@ namespace Keysight.Ccl.Api.Lxi
         ////  All variables have been cached as a optimization; Refresh reloads them from the file.
         internal static void Refresh()
         {
+            // Before the first load, that load reads the file, or makes the default one when there is none.
+            if (!retrieved)
+            {
+                RetrieveLxiStoredData();
+                return;
+            }
+
             InitializeLxiDataAccess();
             SafeXmlLoad();
         }
@@ -1699,31 +1709,38 @@ namespace Keysight.Ccl.Api.Lxi
 
             SafeWaitOne();
 
-            using (StreamWriter textStreamWriter = new StreamWriter(lxiStoredDataFilePath, false, Encoding.UTF8))
+            // The file can still be locked or refused; the mutex is released whatever happens.
+            try
             {
-                // Handles the setting in the the contents in a safe way
-                try
+                using (StreamWriter textStreamWriter = new StreamWriter(lxiStoredDataFilePath, false, Encoding.UTF8))
                 {
-                    xdoc.Save(textStreamWriter);
-                    retValue = true;
-
-                    if (ChangePermissions)
+                    // Handles the setting in the the contents in a safe way
+                    try
                     {
-                        FileSecurity security = new FileSecurity();
-                        security.AddAccessRule(new FileSystemAccessRule("USERS", FileSystemRights.FullControl, AccessControlType.Allow));
-                        security.AddAccessRule(new FileSystemAccessRule("IIS_IUSRS", FileSystemRights.FullControl, AccessControlType.Allow));
-                        File.SetAccessControl(lxiStoredDataFilePath, security);
-                        ChangePermissions = false;
+                        xdoc.Save(textStreamWriter);
+                        retValue = true;
+
+                        if (ChangePermissions)
+                        {
+                            FileSecurity security = new FileSecurity();
+                            security.AddAccessRule(new FileSystemAccessRule("USERS", FileSystemRights.FullControl, AccessControlType.Allow));
+                            security.AddAccessRule(new FileSystemAccessRule("IIS_IUSRS", FileSystemRights.FullControl, AccessControlType.Allow));
+                            File.SetAccessControl(lxiStoredDataFilePath, security);
+                            ChangePermissions = false;
+                        }
+                    }
+                    catch (XmlException xe)
+                    {
+                        ////This Error is a real error and needs to be addressed
+                        EventLogHelper.WriteEntry(string.Format(CultureInfo.InvariantCulture, "SaveXml: error xml exception {0}.", xe.ToString()), EventLogEntryType.Error, EventId.UnknownException);
                     }
                 }
-                catch (XmlException xe)
-                {
-                    ////This Error is a real error and needs to be addressed
-                    EventLogHelper.WriteEntry(string.Format(CultureInfo.InvariantCulture, "SaveXml: error xml exception {0}.", xe.ToString()), EventLogEntryType.Error, EventId.UnknownException);
-                }
+            }
+            finally
+            {
+                lxiMutex.ReleaseMutex();
             }
 
-            lxiMutex.ReleaseMutex();
             return retValue;
         }
 
@@ -1746,8 +1763,11 @@ namespace Keysight.Ccl.Api.Lxi
                 EventLogHelper.WriteEntry(string.Format(CultureInfo.InvariantCulture, "LoadXml: error bad file exception {0}.", xe.ToString()), EventLogEntryType.Error, EventId.UnknownException);
                 EventLogHelper.WriteEntry(string.Format(CultureInfo.InvariantCulture, "LoadXml: corrupt xml file has reset all values to their defaults."), EventLogEntryType.Error, EventId.UnknownException);
             }
+            finally
+            {
+                lxiMutex.ReleaseMutex();
+            }
 
-            lxiMutex.ReleaseMutex();
             return retValue;
         }
 
@@ -1825,7 +1845,7 @@ namespace Keysight.Ccl.Api.Lxi
                         new XElement(
                         XmlTagSoftwareModuleDescription,
                         new XElement(XmlTagSoftwareModuleDescriptionName, "Name2"),
-                        new XAttribute(XmlTagSoftwareModuleDescriptionComment, "Comment2")),
+                        new XElement(XmlTagSoftwareModuleDescriptionComment, "Comment2")),
                         new XElement(
                         XmlTagSoftwareModuleDescription,
                         new XElement(XmlTagSoftwareModuleDescriptionName, "Name No Comment"))));
@@ -1843,7 +1863,7 @@ namespace Keysight.Ccl.Api.Lxi
         // The core save routine of all property set updates, when AutoStore is not explicitly turned off.
         private static void AutoStoreLxiStoredData()
         {
-            if (!autoSave)
+            if (autoSaveOff)
             {
                 return;
             }

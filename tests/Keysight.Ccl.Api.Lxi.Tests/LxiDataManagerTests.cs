@@ -105,6 +105,22 @@ namespace Keysight.Ccl.Api.Lxi.Tests
         }
 
         [Fact]
+        public void DriverUrlCanBeClearedAndUnusableChangesAreSkipped()
+        {
+            Uri custom = new Uri("http://drivers.example/scope");
+            _mgr.DriverUrl = custom;
+            Assert.Equal(custom, _mgr.DriverUrl);
+            // No URL reads back as the default one.
+            _mgr.DriverUrl = null;
+            Assert.NotEqual(custom, _mgr.DriverUrl);
+            Assert.True(_mgr.DriverUrl.IsAbsoluteUri);
+
+            // Another process publishes an empty URL: the change is skipped, not thrown.
+            Assert.Equal(0, LxiDataManager.NativeMethods.LxiDynamicDataSetChangedDataStringValue((int)LxiDataId.DriverUrl, string.Empty, 0));
+            Assert.True(_mgr.DriverUrl.IsAbsoluteUri);
+        }
+
+        [Fact]
         public void QuickStatusIsAnnounced()
         {
             EventHandler<DataChangedEventArgs> handler;
@@ -112,6 +128,7 @@ namespace Keysight.Ccl.Api.Lxi.Tests
             try
             {
                 _mgr.QuickStatusSeverity = (LxiQuickStatusSeverity)2;
+                _mgr.QuickStatusMessage = null;
                 _mgr.QuickStatusMessage = "Calibrating " + Guid.NewGuid();
                 Assert.Equal((LxiQuickStatusSeverity)2, _mgr.QuickStatusSeverity);
                 Assert.True(TestSupport.WaitUntil(() =>

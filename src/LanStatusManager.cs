@@ -6,6 +6,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace Keysight.Ccl.Api.Lxi
 {
@@ -20,7 +21,7 @@ namespace Keysight.Ccl.Api.Lxi
         #region Private Fields
         static string s_lastIpv6GlobalAddress;
         static IPAdressWatcher watcher;
-        static bool InitializeDone = false;
+        static int InitializeDone = 0;
         static object s_lanEventAccessLock = new object();
         #endregion Private Fields
 
@@ -74,13 +75,13 @@ namespace Keysight.Ccl.Api.Lxi
                 s_lanStatusDetect += lanStatusDetect;
             }
 
-            // The flag is read and written outside the lock, so two first subscribers racing can
-            // both call Initialize and start the watcher twice.
-            if (!InitializeDone)
+            // The first subscriber claims the flag atomically, so Initialize runs once, and a
+            // failed PalIO check doesn't start a second watcher on the next subscription. No lock
+            // is held: Initialize subscribes to the data manager, whose dispatch can call back
+            // into FireLANAddressChangeDetectEvent.
+            if (Interlocked.Exchange(ref InitializeDone, 1) == 0)
             {
                 Initialize();
-
-                InitializeDone = true;
             }
         }
 
@@ -90,17 +91,26 @@ namespace Keysight.Ccl.Api.Lxi
         /// <param name="lanStatusDetect">Callback to remove to the list.</param>
         public static void RemoveLanStatusNotifications(LanStatusDetect lanStatusDetect)
         {
+            bool lastRemoved = false;
             lock (s_lanEventAccessLock)
             {
                 s_lanStatusDetect -= lanStatusDetect;
 
-                // When the last handler is removed the native watch stops and the flag resets, so
-                // the next subscriber starts it again.
+                // When the last handler is removed the native watch stops, the data manager
+                // handlers are dropped and the flag resets, so the next subscriber starts it again.
                 if (s_lanStatusDetect == null)
                 {
                     IPAdressWatcher.stop();
-                    InitializeDone = false;
+                    InitializeDone = 0;
+                    lastRemoved = true;
                 }
+            }
+
+            // Outside the lock, which a LanStatusChanged dispatch may be waiting for.
+            if (lastRemoved)
+            {
+                LxiDataManager.Instance.LanStatusChanged -= LanStatusChangeHandler;
+                LxiDataManager.Instance.DataChanged -= DataChangeHandler;
             }
         }
 
@@ -372,7 +382,7 @@ namespace Keysight.Ccl.Api.Lxi
                     // After a logical disconnect, a self-assigned address within 120 seconds of
                     // getting a DHCP lease still counts as a DHCP failure; after that, the lease
                     // is forgotten and the self-assigned address is accepted.
-                    if (info.Dhcp && RecentLogicalDisconnect && (!LanStatusManager.DhcpAddressTimer.IsDhcpTimeOk(120)))
+                    if (info.Dhcp && RecentLogicalDisconnect && LanStatusManager.DhcpAddressTimer.IsDhcpTimeOk(120))
                     {
                         ObtainedDhcpAddress = false;
                         obtainedDhcp = false;

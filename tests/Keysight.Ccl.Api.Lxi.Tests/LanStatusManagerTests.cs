@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Keysight.Ccl.Api.SystemManagement;
 using Xunit;
 
@@ -58,6 +60,44 @@ namespace Keysight.Ccl.Api.Lxi.Tests
             int callsBefore = calls;
             LanStatusManager.FireLANAddressChangeDetectEvent();
             Assert.Equal(callsBefore, calls);
+        }
+
+        [Fact]
+        public void SubscribingAgainAfterTheLastRemovalNotifiesOnce()
+        {
+            // Every callback of the process is taken off for the test, and put back after it.
+            Delegate current = (Delegate)typeof(LanStatusManager)
+                .GetField("s_lanStatusDetect", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            LanStatusDetect[] others = current == null ? new LanStatusDetect[0] : current.GetInvocationList().Cast<LanStatusDetect>().ToArray();
+            bool suppressIdentify = LanStatusManager.SuppressIdentifyCallback;
+            int calls = 0;
+            LanStatusDetect callback = () => Interlocked.Increment(ref calls);
+            foreach (LanStatusDetect other in others)
+            {
+                LanStatusManager.RemoveLanStatusNotifications(other);
+            }
+            LanStatusManager.SuppressIdentifyCallback = false;
+            try
+            {
+                LanStatusManager.AddLanStatusNotifications(callback);
+                LanStatusManager.RemoveLanStatusNotifications(callback);
+                LanStatusManager.AddLanStatusNotifications(callback);
+
+                LanStatusManager.BroadcastStartIdentify();
+                Assert.True(TestSupport.WaitUntil(() => calls > 0));
+                Thread.Sleep(300);
+                Assert.Equal(1, calls);
+            }
+            finally
+            {
+                LanStatusManager.BroadcastStopIdentify();
+                LanStatusManager.RemoveLanStatusNotifications(callback);
+                foreach (LanStatusDetect other in others)
+                {
+                    LanStatusManager.AddLanStatusNotifications(other);
+                }
+                LanStatusManager.SuppressIdentifyCallback = suppressIdentify;
+            }
         }
 
         [Fact]

@@ -27,6 +27,10 @@ namespace Keysight.Ccl.Api.Lxi
         private LxiDataManager dataMgr;
         private static MdnsMediator mdnsClient;
 
+        // The resolved names last seen, reported as the old names of the next change.
+        private string m_resolvedHostName;
+        private string m_resolvedServiceName;
+
         /// <summary>
         /// Lazy singleton without locking; two threads reaching the null check together can each
         /// build a mediator, and each subscribes to DataChanged.
@@ -200,6 +204,8 @@ namespace Keysight.Ccl.Api.Lxi
             // The data manager must be assigned before Initialize, because the overridden
             // properties that Initialize touches read and write through dataMgr.
             dataMgr = LxiDataManager.Instance;
+            m_resolvedHostName = dataMgr.HostNameMdnsResolved;
+            m_resolvedServiceName = dataMgr.ServiceNameMdnsResolved;
             dataMgr.DataChanged += DataChangedHandler;
             // This runs inside the getter of Instance, before mdnsClient is assigned, so nothing
             // during initialization may go through Instance or a second mediator is built.
@@ -226,9 +232,10 @@ namespace Keysight.Ccl.Api.Lxi
 
             // Upon disposal, also dispose of our singleton instance so that
             // the next reference to Instance will result in a new instance
-            // being created.
+            // being created, and stop following the data manager.
             if (disposing && mdnsClient != null)
             {
+                dataMgr.DataChanged -= DataChangedHandler;
                 mdnsClient = null;
             }
         }
@@ -243,23 +250,27 @@ namespace Keysight.Ccl.Api.Lxi
             switch (e.DataId)
             {
                 case LxiDataId.HostNameMdnsResolved:
+                    string oldHostName = m_resolvedHostName;
+                    m_resolvedHostName = dataMgr.HostNameMdnsResolved;
                     if (MdnsHostNameChanged != null)
                     {
                         MdnsHostNameChanged(this, new MdnsHostNameChangedEventArgs()
                         {
-                            NewHostName = dataMgr.HostNameMdnsResolved,
-                            OldHostName = dataMgr.HostName
+                            NewHostName = m_resolvedHostName,
+                            OldHostName = oldHostName
                         });
                     }
                     break;
 
                 case LxiDataId.ServiceNameMdnsResolved:
+                    string oldServiceName = m_resolvedServiceName;
+                    m_resolvedServiceName = dataMgr.ServiceNameMdnsResolved;
                     if (MdnsServiceNameChanged != null)
                     {
                         MdnsServiceNameChanged(this, new MdnsServiceNameChangedEventArgs()
                         {
-                            NewServiceName = dataMgr.ServiceNameMdnsResolved,
-                            OldServiceName = dataMgr.Description
+                            NewServiceName = m_resolvedServiceName,
+                            OldServiceName = oldServiceName
                         });
                     }
                     break;

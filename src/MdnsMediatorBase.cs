@@ -78,13 +78,13 @@ namespace Keysight.Ccl.Api.Lxi
         protected void SetDesiredHostNameToDefault()
         {
             RetrieveNetworkConfig();
-            // The network host name wins over the default; the built name is used only if both the
-            // network and the stored name are empty.
+            // The network host name wins over the default; the built name is used only if the
+            // network name is empty and the stored name is empty or unset.
             if (!string.IsNullOrEmpty(NetworkConfig.HostName))
             {
                 this.DesiredHostName = NetworkConfig.HostName;
             }
-            if (string.IsNullOrEmpty(this.DesiredHostName))
+            if (string.IsNullOrEmpty(this.DesiredHostName) || string.Equals(this.DesiredHostName, "UnsetHostname"))
             {
                 this.DesiredHostName = BuildLxiDefaultHostName();
             }
@@ -119,14 +119,15 @@ namespace Keysight.Ccl.Api.Lxi
             int totalSize = instrumentType.Length + modelName.Length + serialNumber.Length;
             // Budget of 63 characters, the DNS label limit, minus the vendor and the 5 separator
             // characters of the format below. Example: vendor length 8 leaves 50; type 10 + model
-            // 12 + serial 40 = 62, so 12 characters are cut from the front of the serial.
+            // 12 + serial 40 = 62, so 12 characters are cut from the front of the serial. At most
+            // the whole serial is cut.
             int neededSize = (63 - (vendorName.Length + 5));  // ' ', '-'+ ' ', ' ', '-', ' '
             int startIndex = 0;
 
             if (totalSize > neededSize)
             {
                 // Shorten the result, but remove from the left instead of the right. This will give us the (hopefully more unique) part of the serial number.
-                startIndex = totalSize - neededSize;
+                startIndex = Math.Min(totalSize - neededSize, serialNumber.Length);
             }
 
             // Must build serial number name as described in MDNS spec:

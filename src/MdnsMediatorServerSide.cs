@@ -122,8 +122,7 @@ namespace Keysight.Ccl.Api.Lxi
         }
 
         /// <summary>
-        /// The timer is disposed only when mDNS was running and disposing is true; when mDNS never
-        /// started, the timer is left for the finalizer.
+        /// The timer is disposed whenever disposing is true, whether or not mDNS is running.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -131,14 +130,14 @@ namespace Keysight.Ccl.Api.Lxi
             {
                 int err = NativeMethods.mDnsShutdown(0);
                 m_mDnsIsRunning = false;
+            }
 
-                if (disposing)
+            if (disposing)
+            {
+                if (m_delayedRestartTimer != null)
                 {
-                    if (m_delayedRestartTimer != null)
-                    {
-                        m_delayedRestartTimer.Dispose();
-                        m_delayedRestartTimer = null;
-                    }
+                    m_delayedRestartTimer.Dispose();
+                    m_delayedRestartTimer = null;
                 }
             }
             base.Dispose(disposing);
@@ -549,7 +548,8 @@ namespace Keysight.Ccl.Api.Lxi
             }
 
             // Quit early if nothing relevant has changed.
-            if (networkConfig.Ipv6GlobalAddress == m_lastIpv6Address &&
+            if (networkConfig.IPAddress == m_lastIpAddress &&
+                networkConfig.Ipv6GlobalAddress == m_lastIpv6Address &&
                 networkConfig.Dhcp &&
                 m_mDnsIsRunning)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using Keysight.Ccl.Api.SystemManagement;
 using Xunit;
@@ -79,6 +80,45 @@ namespace Keysight.Ccl.Api.Lxi.Tests
         }
 
         [Fact]
+        public void ClientMediatorReportsThePreviousNamesUntilDisposed()
+        {
+            MdnsMediator mediator = MdnsMediator.Instance;
+            ConcurrentQueue<string[]> hostChanges = new ConcurrentQueue<string[]>();
+            ConcurrentQueue<string[]> serviceChanges = new ConcurrentQueue<string[]>();
+            mediator.MdnsHostNameChanged += (sender, e) => hostChanges.Enqueue(new[] { e.OldHostName, e.NewHostName });
+            mediator.MdnsServiceNameChanged += (sender, e) => serviceChanges.Enqueue(new[] { e.OldServiceName, e.NewServiceName });
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            foreach (string step in new[] { "first-", "second-" })
+            {
+                _mgr.HostNameMdnsResolved = step + id;
+                _mgr.ServiceNameMdnsResolved = step + "service " + id;
+                Assert.True(TestSupport.WaitUntil(() => hostChanges.Any(c => c[1] == step + id)
+                    && serviceChanges.Any(c => c[1] == step + "service " + id)));
+            }
+
+            // Each change reports the name before it as the old one.
+            foreach (ConcurrentQueue<string[]> changes in new[] { hostChanges, serviceChanges })
+            {
+                string[][] seen = changes.ToArray();
+                for (int i = 1; i < seen.Length; i++)
+                {
+                    Assert.Equal(seen[i - 1][1], seen[i][0]);
+                }
+            }
+
+            // A disposed mediator no longer follows the data manager; the next Instance does.
+            mediator.Dispose();
+            MdnsMediator next = MdnsMediator.Instance;
+            Assert.NotSame(mediator, next);
+            int before = hostChanges.Count;
+            bool nextSawIt = false;
+            next.MdnsHostNameChanged += (sender, e) => nextSawIt = true;
+            _mgr.HostNameMdnsResolved = "third-" + id;
+            Assert.True(TestSupport.WaitUntil(() => nextSawIt));
+            Assert.Equal(before, hostChanges.Count);
+        }
+
+        [Fact]
         public void DefaultNamesFitTheirLimits()
         {
             _mgr.Manufacturer = "Acme";
@@ -86,6 +126,9 @@ namespace Keysight.Ccl.Api.Lxi.Tests
             string serviceName = MdnsMediatorBase.BuildLxiDefaultServiceName("Oscilloscope", "M1000", serial);
             Assert.Equal(63, serviceName.Length);
             Assert.StartsWith("Acme M1000 Oscilloscope - 7", serviceName);
+            // A model too long for the budget takes the whole serial, and no more.
+            Assert.Equal("Acme " + new string('M', 60) + " Oscilloscope - ",
+                MdnsMediatorBase.BuildLxiDefaultServiceName("Oscilloscope", new string('M', 60), "SN1"));
 
             _mgr.ModelName = "MX12345678";
             _mgr.SerialNumber = "SN12345";

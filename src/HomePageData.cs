@@ -18,14 +18,14 @@ namespace Keysight.Ccl.Api.Lxi
             int retryCount = 3;
             // Up to 4 attempts with 200 ms gaps, about 600 ms in the worst case; if all fail the
             // page shows whatever Retrieve left.
-            while (!networkConfig.Retrieve() && retryCount > 0)
+            bool retrieved;
+            while (!(retrieved = networkConfig.Retrieve()) && retryCount > 0)
             {
                 System.Threading.Thread.Sleep(200);
                 retryCount--;
             }
-            // If the 4th attempt succeeds the count is already 0, so the warning can be logged
-            // even on success.
-            if (retryCount <= 0)
+            // The warning is logged only when the last attempt failed too.
+            if (!retrieved)
             {
                 EventLogHelper.WriteEntry("HomePageData unable to retrieve network settings.",  System.Diagnostics.EventLogEntryType.Warning, EventId.Mdns);
             }

@@ -15,14 +15,14 @@ namespace Keysight.Ccl.Api.Lxi
             int retryCount = 3;
             // The same 4-attempt retry as the home page; the page values come from whatever
             // Retrieve last produced.
-            while (!networkConfig.Retrieve() && retryCount > 0)
+            bool retrieved;
+            while (!(retrieved = networkConfig.Retrieve()) && retryCount > 0)
             {
                 Thread.Sleep(200);
                 retryCount--;
             }
-            // A retrieval that succeeds on the final attempt still leaves the count at 0 and logs
-            // the warning.
-            if (retryCount <= 0)
+            // The warning is logged only when the last attempt failed too.
+            if (!retrieved)
             {
                 EventLogHelper.WriteEntry("LanConfigPageData unable to retrieve network settings.", System.Diagnostics.EventLogEntryType.Warning, EventId.Mdns);
             }

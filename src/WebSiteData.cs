@@ -589,9 +589,11 @@ namespace Keysight.Ccl.Api.Lxi
       // within that window skip the DNS lookups and rebuild. Example: built at 12:00:00, requests
       // up to 12:00:09.999 get the cached copy. DataChangedHandler and LanStatusChangeHandler
       // clear _lastXmlRoot so a change is visible on the next request.
-      if (_lastXmlRoot != null && (_lastXmlCreateTime.Add(new TimeSpan(0, 0, 10)) > DateTime.Now))
+      // Read once: a change handler on another thread may clear the cache meanwhile.
+      XElement lastXmlRoot = _lastXmlRoot;
+      if (lastXmlRoot != null && (_lastXmlCreateTime.Add(new TimeSpan(0, 0, 10)) > DateTime.Now))
       {
-        return _lastXmlRoot.ToString();
+        return lastXmlRoot.ToString();
       }
 
       stopWatch.Start();

@@ -1610,7 +1610,6 @@ namespace Keysight.Ccl.Api.Lxi
             bool result = LxiStoredData.UpdateIviSoftwareModuleDescriptions(iviDescriptions);
             if (!result)
             {
-                this.ToString();
                 string msg = String.Format("UpdateIviSoftwareModuleDescriptions: error failed to update new list of descriptions.");
                 EventLogHelper.WriteEntry(msg, EventLogEntryType.Error, EventId.CclLxiDataManagerError);
             }
@@ -1633,7 +1632,6 @@ namespace Keysight.Ccl.Api.Lxi
             bool result = LxiStoredData.UpdateConnectedDevices(connectedDevices);
             if (!result)
             {
-                this.ToString();
                 string msg = String.Format("UpdateConnectedDevices: error failed to update new list of connected devices.");
                 EventLogHelper.WriteEntry(msg, EventLogEntryType.Error, EventId.CclLxiDataManagerError);
             }

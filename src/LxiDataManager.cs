@@ -635,16 +635,16 @@ namespace Keysight.Ccl.Api.Lxi
             }
             set
             {
-                int dataValue, refreshAttempt;
+                int dataValue, readResult;
 
                 // identify isn't stored in the LxiScript so explicitely check/use the value here
-                refreshAttempt = NativeMethods.LxiDynamicDataGetIdentify(out dataValue);
-                bool checker = (dataValue == NativeMethods.NativeTrue);
-                if (refreshAttempt == (int)LxiDataResult.Success)
+                readResult = NativeMethods.LxiDynamicDataGetIdentify(out dataValue);
+                bool currentValue = (dataValue == NativeMethods.NativeTrue);
+                if (readResult == (int)LxiDataResult.Success)
                 {
                     // A native write happens only on a real change. The explicit change
                     // notification is sent only after the native set succeeds.
-                    if (checker != value)
+                    if (currentValue != value)
                     {
                         // The bool is sent as NativeTrue or NativeFalse, never as a marshalled
                         // bool.
@@ -681,15 +681,15 @@ namespace Keysight.Ccl.Api.Lxi
             }
             set
             {
-                int dataValue, refreshAttempt;
+                int dataValue, readResult;
 
                 // Same read-compare-write-notify sequence as Identify. A failed read leaves the
                 // value untouched.
-                refreshAttempt = NativeMethods.LxiDynamicDataGetObtainedDhcpAddress(out dataValue);
-                bool checker = (dataValue == NativeMethods.NativeTrue);
-                if (refreshAttempt == (int)LxiDataResult.Success)
+                readResult = NativeMethods.LxiDynamicDataGetObtainedDhcpAddress(out dataValue);
+                bool currentValue = (dataValue == NativeMethods.NativeTrue);
+                if (readResult == (int)LxiDataResult.Success)
                 {
-                    if (checker != value)
+                    if (currentValue != value)
                     {
                         int newValue = NativeMethods.NativeFalse;
                         if (value)
@@ -723,14 +723,14 @@ namespace Keysight.Ccl.Api.Lxi
             }
             set
             {
-                int dataValue, refreshAttempt;
+                int dataValue, readResult;
 
                 // Same read-compare-write-notify sequence as Identify.
-                refreshAttempt = NativeMethods.LxiDynamicDataGetObtainedDhcpV6Address(out dataValue);
-                bool checker = (dataValue == NativeMethods.NativeTrue);
-                if (refreshAttempt == (int)LxiDataResult.Success)
+                readResult = NativeMethods.LxiDynamicDataGetObtainedDhcpV6Address(out dataValue);
+                bool currentValue = (dataValue == NativeMethods.NativeTrue);
+                if (readResult == (int)LxiDataResult.Success)
                 {
-                    if (checker != value)
+                    if (currentValue != value)
                     {
                         int newValue = NativeMethods.NativeFalse;
                         if (value)
@@ -765,14 +765,14 @@ namespace Keysight.Ccl.Api.Lxi
             // Internal setter. External code can observe LCI progress but not drive it.
             internal set
             {
-                int dataValue, refreshAttempt;
+                int dataValue, readResult;
 
                 // Same read-compare-write-notify sequence as Identify.
-                refreshAttempt = NativeMethods.LxiDynamicDataGetLciInProgress(out dataValue);
-                bool checker = (dataValue == NativeMethods.NativeTrue);
-                if (refreshAttempt == (int)LxiDataResult.Success)
+                readResult = NativeMethods.LxiDynamicDataGetLciInProgress(out dataValue);
+                bool currentValue = (dataValue == NativeMethods.NativeTrue);
+                if (readResult == (int)LxiDataResult.Success)
                 {
-                    if (checker != value)
+                    if (currentValue != value)
                     {
                         int newValue = NativeMethods.NativeFalse;
                         if (value)

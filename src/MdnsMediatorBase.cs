@@ -197,10 +197,10 @@ namespace Keysight.Ccl.Api.Lxi
                 // One byte is reserved for the terminating zero; longer input is cut at a byte
                 // count, which may split a multi-byte UTF-8 character.
                 length = Math.Min(stringUtf8.Length, outUtf8.Length - 1);
-                Array.Copy(stringUtf8, outUtf8, Math.Min(stringUtf8.Length, outUtf8.Length - 1));
+                Array.Copy(stringUtf8, outUtf8, length);
             }
 
-            outUtf8[length] = (byte)0;
+            outUtf8[length] = 0;
         }
 
         internal static string Utf8ToString(byte[] utf8String)
@@ -305,7 +305,7 @@ namespace Keysight.Ccl.Api.Lxi
             EventLogHelper.WriteEntry("Error occured during "
                                         + action + ".  "
                                         + error.ToString(),
-                                        EventLogEntryType.Error, 4);
+                                        EventLogEntryType.Error, EventId.Mdns);
         }
 
         public virtual int ScpiTelnetPortNumber
@@ -399,7 +399,7 @@ namespace Keysight.Ccl.Api.Lxi
                 // so if the LAN card is disabled, it should show in the event log.
                 EventLogHelper.WriteEntry(
                     "Unable to retrieve the network configuration.  One possible reason may be that the LAN card is disabled.",
-                    EventLogEntryType.Error, 4);
+                    EventLogEntryType.Error, EventId.Mdns);
             }
         }
 

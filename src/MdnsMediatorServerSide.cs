@@ -128,7 +128,7 @@ namespace Keysight.Ccl.Api.Lxi
         {
             if (m_mDnsIsRunning)
             {
-                int err = NativeMethods.mDnsShutdown(0);
+                NativeMethods.mDnsShutdown(0);
                 m_mDnsIsRunning = false;
             }
 
@@ -371,7 +371,7 @@ namespace Keysight.Ccl.Api.Lxi
             return detected;
         }
 
-        private static bool StartLxiMndsResponder()
+        private static bool StartLxiMdnsResponder()
         {
             // The arguments are passed straight through to the native startup; this method reads
             // only the returned error code.
@@ -397,8 +397,7 @@ namespace Keysight.Ccl.Api.Lxi
         private void InitializeEventListenings()
         {
             // Subscribe to receive ConfigDataChanged events.
-            LxiDataManager mgr = LxiDataManager.Instance;
-            mgr.DataChanged += DataChangedHandler;
+            LxiDataManager.Instance.DataChanged += DataChangedHandler;
 
             // Track changes to your network connection using delegate callback.
             m_lanStatusDetect = LanStatusManager_LanStatusChanged;
@@ -411,12 +410,11 @@ namespace Keysight.Ccl.Api.Lxi
         // Called whenever a LXI property changes 
         private void DataChangedHandler(object sender, DataChangedEventArgs e)
         {
-            LxiDataId cid = e.DataId;
             var tempArray = new byte[256];
             bool restartMdns = false;
             bool needCompleteReset = false;
 
-            switch (cid)
+            switch (e.DataId)
             {
                 case LxiDataId.MdnsEnabled:
                     // Reads the new value only after the change event; disabling shuts down
@@ -577,7 +575,7 @@ namespace Keysight.Ccl.Api.Lxi
                 // attempts without being logged.
                 do
                 {
-                    m_mDnsIsRunning = StartLxiMndsResponder();
+                    m_mDnsIsRunning = StartLxiMdnsResponder();
                     tryCount--;
                 } while (!m_mDnsIsRunning && tryCount > 0);
 

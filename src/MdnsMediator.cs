@@ -193,10 +193,10 @@ namespace Keysight.Ccl.Api.Lxi
         public void UnregisterLxiServicesAsync(MdnsServiceTypes serviceTypes)
         {
             // AND then XOR clears exactly the requested bits. Example: current Http|Lxi|HISlip,
-            // request Lxi|Vxi11 gives x = Lxi, result Http|HISlip; bits not currently set are
-            // ignored.
-            MdnsServiceTypes x = this.ServiceTypes & serviceTypes;
-            this.ServiceTypes = this.ServiceTypes ^ x;
+            // request Lxi|Vxi11 gives typesToClear = Lxi, result Http|HISlip; bits not currently set
+            // are ignored.
+            MdnsServiceTypes typesToClear = this.ServiceTypes & serviceTypes;
+            this.ServiceTypes = this.ServiceTypes ^ typesToClear;
         }
 
         private MdnsMediator() : base()

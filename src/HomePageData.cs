@@ -30,10 +30,9 @@ namespace Keysight.Ccl.Api.Lxi
                 EventLogHelper.WriteEntry("HomePageData unable to retrieve network settings.",  System.Diagnostics.EventLogEntryType.Warning, EventId.Mdns);
             }
 
-            LxiDataManager mgr = LxiDataManager.Instance;
             // Subscribed for the object's lifetime and never removed, so the data manager keeps
             // this instance alive.
-            mgr.DataChanged += DataChangedHandler;
+            LxiDataManager.Instance.DataChanged += DataChangedHandler;
         }
 
         /// <summary>
@@ -207,11 +206,11 @@ namespace Keysight.Ccl.Api.Lxi
         {
             get
             {
-                string IPv6Addresses = string.Empty;
+                string ipv6Addresses = string.Empty;
                 string ipAddr = networkConfig.Ipv6GlobalAddress;
                 if (!string.IsNullOrEmpty(ipAddr))
                 {
-                    IPv6Addresses = string.Format("[{0}]", ipAddr);
+                    ipv6Addresses = string.Format("[{0}]", ipAddr);
                 }
 
                 ipAddr = networkConfig.Ipv6LocalAddress;
@@ -225,19 +224,19 @@ namespace Keysight.Ccl.Api.Lxi
                         ipAddr = ipAddr.Substring(0, ipAddr.IndexOf('%'));
                     }
 
-                    if (!string.IsNullOrEmpty(IPv6Addresses))
+                    if (!string.IsNullOrEmpty(ipv6Addresses))
                     {
                         // Global address first, then link-local, for example
                         // "[2001:db8::5],[fe80::1]".
-                        IPv6Addresses = string.Format("{0},[{1}]", IPv6Addresses, ipAddr);
+                        ipv6Addresses = string.Format("{0},[{1}]", ipv6Addresses, ipAddr);
                     }
                     else
                     {
-                        IPv6Addresses = string.Format("[{0}]", ipAddr);
+                        ipv6Addresses = string.Format("[{0}]", ipAddr);
                     }
                 }
 
-                return IPv6Addresses;
+                return ipv6Addresses;
             }
         }
 
@@ -391,8 +390,7 @@ namespace Keysight.Ccl.Api.Lxi
         /// <summary>Called when any of the data changes.</summary>
         private void DataChangedHandler(object sender, DataChangedEventArgs e)
         {
-            LxiDataId cid = e.DataId;
-            switch (cid)
+            switch (e.DataId)
             {
                 case LxiDataId.QuickStatusMessage:
                     // Message and severity are set one after the other without a lock, so a reader

@@ -310,10 +310,10 @@ namespace Keysight.Ccl.Api.Lxi
                     EventLogHelper.WriteEntry("CurrentLanStatus: unable to access ObtainedDhcpAddress", EventLogEntryType.Warning, EventId.LanStatusManager);
                 }
 
-                bool ObtainedDhcpV6 = false;
+                bool obtainedDhcpV6 = false;
                 try
                 {
-                    ObtainedDhcpV6 = ObtainedDhcpV6Address;
+                    obtainedDhcpV6 = ObtainedDhcpV6Address;
                 }
                 catch (InvalidOperationException)
                 {
@@ -322,7 +322,7 @@ namespace Keysight.Ccl.Api.Lxi
 
                 // Without DHCPv6 the remembered global address is dropped, so the next global
                 // address seen becomes the new baseline rather than a change.
-                if (!ObtainedDhcpV6)
+                if (!obtainedDhcpV6)
                 {
                     s_lastIpv6GlobalAddress = string.Empty;
                 }
@@ -352,7 +352,7 @@ namespace Keysight.Ccl.Api.Lxi
 
                 // Once DHCPv6 has supplied an address, losing the global address, or getting
                 // "::0", is a fault.
-                if (ObtainedDhcpV6)
+                if (obtainedDhcpV6)
                 {
                     if (string.IsNullOrEmpty(info.Ipv6GlobalAddress) || info.Ipv6GlobalAddress.Equals("::0"))
                     {

@@ -248,7 +248,7 @@ namespace Keysight.Ccl.Api.Lxi
         return string.Empty;
       }
 
-      string deviceName = GetDnsHostnameWithReverseLookup(netConfig.IPAddress.ToString(), netConfig.DnsServer1, netConfig.DnsServer2);
+      string deviceName = GetDnsHostnameWithReverseLookup(netConfig.IPAddress, netConfig.DnsServer1, netConfig.DnsServer2);
       // The comparison falls back to the mDNS name only when the lookup returned the bare address;
       // a real DNS name is always preferred. The mDNS host name goes through Punycode so non-ASCII
       // names become valid ASCII labels.
@@ -262,7 +262,7 @@ namespace Keysight.Ccl.Api.Lxi
       // "TCPIP::host::hislip0,4881::INSTR", port 4880 gives "TCPIP::host::hislip0::INSTR".
       if (hiSlipPort != DefaultHiSLipPort)
       {
-        connectStr = string.Format("TCPIP::{0}::hislip0,{1}::INSTR", deviceName, hiSlipPort.ToString());
+        connectStr = string.Format("TCPIP::{0}::hislip0,{1}::INSTR", deviceName, hiSlipPort);
       }
       else
       {
@@ -299,7 +299,7 @@ namespace Keysight.Ccl.Api.Lxi
     /// <RETURNS></RETURNS>
     internal static string SocketConnectString( NetworkConfiguration config )
     {
-      string deviceName = GetDnsHostnameWithReverseLookup(config.IPAddress.ToString(), config.DnsServer1, config.DnsServer2);
+      string deviceName = GetDnsHostnameWithReverseLookup(config.IPAddress, config.DnsServer1, config.DnsServer2);
       if (deviceName == config.IPAddress && LxiDataManager.Instance.MdnsEnabled)
       {
         // there was no DNS entry, but we are using MDNS. 
@@ -463,7 +463,7 @@ namespace Keysight.Ccl.Api.Lxi
         // Example: address 7 gives "TCPIP::host::gpib0,7::INSTR"; VXI-11.3 always uses "inst0".
         deviceType = string.Format("gpib0,{0}", LxiDataManager.Instance.GpibAddress);
       }
-      string deviceName = GetDnsHostnameWithReverseLookup(config.IPAddress.ToString(), config.DnsServer1, config.DnsServer2);
+      string deviceName = GetDnsHostnameWithReverseLookup(config.IPAddress, config.DnsServer1, config.DnsServer2);
       if (deviceName == config.IPAddress && LxiDataManager.Instance.MdnsEnabled)
       {
         // there was no DNS entry, but we are using MDNS. 
@@ -851,8 +851,7 @@ namespace Keysight.Ccl.Api.Lxi
             string installPath = regKey.GetValue("InstallLocation") as string;
             if (installPath == null)
             {
-              string message = "<Error>Could not find LXI Server install path. LXI Server does not appear to be installed correctly on this machine.</Error>";
-              return message;
+              return "<Error>Could not find LXI Server install path. LXI Server does not appear to be installed correctly on this machine.</Error>";
             }
 
             // From version 1.4 on the current schema is returned; older versions use the copy
@@ -861,11 +860,9 @@ namespace Keysight.Ccl.Api.Lxi
 
             if (!System.IO.File.Exists(schemaPath))
             {
-              string message = "<Error>Could not locate schema at '" + schemaPath + "'. LXI Server does not appear to be installed correctly on this machine.</Error>";
-              return message;
+              return "<Error>Could not locate schema at '" + schemaPath + "'. LXI Server does not appear to be installed correctly on this machine.</Error>";
             }
-            string schemaContents = System.IO.File.ReadAllText(schemaPath);
-            return schemaContents;
+            return System.IO.File.ReadAllText(schemaPath);
           }
         }
       }

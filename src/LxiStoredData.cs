@@ -1958,7 +1958,7 @@ namespace Keysight.Ccl.Api.Lxi
                 {
                     if (symmetricAlgorithm != null)
                     {
-                        ((IDisposable)symmetricAlgorithm).Dispose();
+                        symmetricAlgorithm.Dispose();
                     }
                 }
 
@@ -2016,7 +2016,7 @@ namespace Keysight.Ccl.Api.Lxi
                 {
                     if (symmetricAlgorithm != null)
                     {
-                        ((IDisposable)symmetricAlgorithm).Dispose();
+                        symmetricAlgorithm.Dispose();
                     }
                 }
 

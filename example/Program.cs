@@ -1,6 +1,6 @@
 // Plays, in one process, the instrument's callers of the library: the firmware, the mDNS service
-// and the LXI web pages (see design.md). One process plays them all because the native module's
-// stand-in serves only the process that loads it.
+// and the LXI web pages. One process plays them all because the native module's stand-in
+// serves only the process that loads it.
 using System;
 using System.Threading;
 using Keysight.Ccl.Api.Lxi;

@@ -1712,29 +1712,26 @@ namespace Keysight.Ccl.Api.Lxi
             // The file can still be locked or refused; the mutex is released whatever happens.
             try
             {
+                // Handles the setting in the the contents in a safe way
                 using (StreamWriter textStreamWriter = new StreamWriter(lxiStoredDataFilePath, false, Encoding.UTF8))
                 {
-                    // Handles the setting in the the contents in a safe way
-                    try
-                    {
-                        xdoc.Save(textStreamWriter);
-                        retValue = true;
+                    xdoc.Save(textStreamWriter);
+                    retValue = true;
 
-                        if (ChangePermissions)
-                        {
-                            FileSecurity security = new FileSecurity();
-                            security.AddAccessRule(new FileSystemAccessRule("USERS", FileSystemRights.FullControl, AccessControlType.Allow));
-                            security.AddAccessRule(new FileSystemAccessRule("IIS_IUSRS", FileSystemRights.FullControl, AccessControlType.Allow));
-                            File.SetAccessControl(lxiStoredDataFilePath, security);
-                            ChangePermissions = false;
-                        }
-                    }
-                    catch (XmlException xe)
+                    if (ChangePermissions)
                     {
-                        ////This Error is a real error and needs to be addressed
-                        EventLogHelper.WriteEntry(string.Format(CultureInfo.InvariantCulture, "SaveXml: error xml exception {0}.", xe.ToString()), EventLogEntryType.Error, EventId.UnknownException);
+                        FileSecurity security = new FileSecurity();
+                        security.AddAccessRule(new FileSystemAccessRule("USERS", FileSystemRights.FullControl, AccessControlType.Allow));
+                        security.AddAccessRule(new FileSystemAccessRule("IIS_IUSRS", FileSystemRights.FullControl, AccessControlType.Allow));
+                        File.SetAccessControl(lxiStoredDataFilePath, security);
+                        ChangePermissions = false;
                     }
                 }
+            }
+            catch (XmlException xe)
+            {
+                ////This Error is a real error and needs to be addressed
+                EventLogHelper.WriteEntry(string.Format(CultureInfo.InvariantCulture, "SaveXml: error xml exception {0}.", xe.ToString()), EventLogEntryType.Error, EventId.UnknownException);
             }
             finally
             {
